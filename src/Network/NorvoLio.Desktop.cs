@@ -169,6 +169,12 @@ namespace NorvoLio.Desktop.Enrollment
         }
     }
 
+    public enum EnrollmentPendingPhase
+    {
+        Draft,
+        Session
+    }
+
     public sealed record EnrollmentPendingContext(
         EnrollmentPendingPhase Phase,
         string ServerOrigin,
@@ -552,7 +558,7 @@ namespace NorvoLio.Desktop.Enrollment
             return new EnrollmentResult(status, "登録申請は" + TranslateState(status) + "で終了しました。");
         }
 
-        private static string RequiredString(JsonElement value, string property)
+        internal static string RequiredString(JsonElement value, string property)
         {
             // Missing properties, non-string values and blank strings are all treated as absent.
             if (!value.TryGetProperty(property, out var element) ||

@@ -17,12 +17,18 @@ public sealed class MetricChartControl : FrameworkElement
     /// Frozen brushes and pens can be shared by every instance as static fields.
     /// </summary>
     private static readonly Pen GridPen = FrozenPen("#DCE5EF", 1);
-    private static readonly Pen LinePen = FrozenPen("#155EEF", 2.5);
     private static readonly Pen SelectionPen = FrozenPen("#627D98", 1);
-    private static readonly Brush LineBrush = FrozenBrush("#155EEF");
     private static readonly Brush LabelBrush = FrozenBrush("#52677D");
     private static readonly Brush TooltipBrush = FrozenBrush("#EE0B1F33");
     private static readonly Brush TooltipTextBrush = Brushes.White;
+
+    public static readonly DependencyProperty LineBrushProperty = DependencyProperty.Register(
+        nameof(LineBrush), typeof(Brush), typeof(MetricChartControl),
+        new FrameworkPropertyMetadata(FrozenBrush("#155EEF"), FrameworkPropertyMetadataOptions.AffectsRender));
+
+    public static readonly DependencyProperty FillBrushProperty = DependencyProperty.Register(
+        nameof(FillBrush), typeof(Brush), typeof(MetricChartControl),
+        new FrameworkPropertyMetadata(FrozenBrush("#155EEF"), FrameworkPropertyMetadataOptions.AffectsRender));
 
     private IReadOnlyList<MetricChartPoint> _points = [];
     private int? _selectedIndex;
@@ -40,13 +46,31 @@ public sealed class MetricChartControl : FrameworkElement
     }
 
     /// <summary>
+    /// 折れ線の色です。
+    /// </summary>
+    public Brush LineBrush
+    {
+        get => (Brush)GetValue(LineBrushProperty);
+        set => SetValue(LineBrushProperty, value);
+    }
+
+    /// <summary>
+    /// 選択点の色です。
+    /// </summary>
+    public Brush FillBrush
+    {
+        get => (Brush)GetValue(FillBrushProperty);
+        set => SetValue(FillBrushProperty, value);
+    }
+
+    /// <summary>
     /// 表示点列と単位を設定します。
     /// </summary>
-    public void SetSeries(IReadOnlyList<MetricChartPoint> points, string unit, bool percentScale)
+    public void SetSeries(IReadOnlyList<MetricChartPoint> points, string unit, bool normalizeToHundred)
     {
         _points = points ?? throw new ArgumentNullException(nameof(points));
         _unit = unit;
-        _percentScale = percentScale;
+        _percentScale = normalizeToHundred;
         // The old index points into the previous list, so the selection is cleared.
         _selectedIndex = null;
         InvalidateVisual();
@@ -114,7 +138,7 @@ public sealed class MetricChartControl : FrameworkElement
         }
 
         geometry.Freeze();
-        drawingContext.DrawGeometry(null, LinePen, geometry);
+        drawingContext.DrawGeometry(null, new Pen(LineBrush, 2.5), geometry);
         if (_selectedIndex is { } selected)
         {
             DrawSelection(drawingContext, selected, left, top, right, bottom, start, end, minimum, maximum);
@@ -161,7 +185,7 @@ public sealed class MetricChartControl : FrameworkElement
         if (point.Average is { } average)
         {
             Point marker = ScreenPoint(point.Timestamp, average, left, top, right, bottom, start, end, minimum, maximum);
-            drawingContext.DrawEllipse(LineBrush, null, marker, 4, 4);
+            drawingContext.DrawEllipse(FillBrush, null, marker, 4, 4);
         }
 
         var description = $"{point.Timestamp.ToLocalTime():MM/dd HH:mm}  最小 {Value(point.Minimum)} / 平均 {Value(point.Average)} / 最大 {Value(point.Maximum)}";
