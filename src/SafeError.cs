@@ -15,8 +15,7 @@ public static class SafeError
     {
         ApiException or InvalidDataException or InvalidOperationException or ArgumentException => error.Message,
         TaskCanceledException or TimeoutException => "サーバーの応答がタイムアウトしました。",
-        AuthenticationException or HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } or
-            HttpRequestException { InnerException: AuthenticationException } => "サーバーとの安全な接続を確立できませんでした。",
+        _ when error is AuthenticationException || ApiClient.IsTlsHandshakeFailure(error) => "サーバーとの安全な接続を確立できませんでした。",
         HttpRequestException => "サーバーに接続できませんでした。",
         _ => "予期しないエラーが発生しました。"
     };

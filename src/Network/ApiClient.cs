@@ -110,6 +110,13 @@ public sealed class ApiClient : IDisposable
         }
     }
 
+    /// <summary>
+    /// The TLS handshake failed, which is also how a refused client certificate can show.
+    /// </summary>
+    internal static bool IsTlsHandshakeFailure(Exception error) =>
+        error is HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } ||
+        error is HttpRequestException { InnerException: AuthenticationException };
+
     private static async Task ThrowIfFailedAsync(HttpResponseMessage response)
     {
         if (response.IsSuccessStatusCode)

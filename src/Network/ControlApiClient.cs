@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Security.Authentication;
 using NorvoLio.Desktop.Core;
 using NorvoLio.Desktop.Security;
 
@@ -130,9 +128,7 @@ public sealed class ControlApiClient
     }
 
     private static bool IsCertificateRejection(Exception error) =>
-        error is ApiException { StatusCode: 401 or 403 } ||
-        error is HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } ||
-        error is HttpRequestException { InnerException: AuthenticationException };
+        error is ApiException { StatusCode: 401 or 403 } || ApiClient.IsTlsHandshakeFailure(error);
 
     private async Task<string> GetAsync(string path)
     {

@@ -51,19 +51,15 @@ public sealed class RenewalService
         InstalledIdentity? renewed = null;
         try
         {
-            string subject;
-            using (var certificate = keyStore.LoadCertificate(current))
-            {
-                subject = certificate.GetNameInfo(X509NameType.SimpleName, false);
-            }
-
-            var body = JsonSerializer.Serialize(new
-            {
-                csr_der = Convert.ToBase64String(keyStore.CreateCsr(key, subject))
-            });
             string reply;
-            using (var client = new ApiClient(endpoint, keyStore.LoadCertificate(current)))
+            var certificate = keyStore.LoadCertificate(current);
+            using (var client = new ApiClient(endpoint, certificate))
             {
+                var body = JsonSerializer.Serialize(new
+                {
+                    csr_der = Convert.ToBase64String(
+                        keyStore.CreateCsr(key, certificate.GetNameInfo(X509NameType.SimpleName, false)))
+                });
                 reply = (await client.PostAsync("/api/v1/devices/self/renewals", body, new Dictionary<string, string>
                 {
                     ["Idempotency-Key"] = Guid.NewGuid().ToString()
