@@ -73,7 +73,8 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _statusTimer;
     /// <summary>
     /// These two flags keep the dashboard refresh and the metrics refresh from overlapping. A
-    /// request that arrives while either is running is dropped, not queued.
+    /// request that arrives while either is running is dropped, not queued; a metrics selection
+    /// changed meanwhile is fetched once the running metrics refresh ends.
     /// </summary>
     private bool _dashboardRefreshInProgress;
     private bool _metricsRefreshInProgress;
@@ -1033,21 +1034,25 @@ public partial class MainWindow : Window
         }
 
         _metricsRefreshInProgress = true;
+        var node = _metricNode;
+        var range = _metricRange;
         MetricRefreshTextBlock.Text = "性能履歴を更新しています。";
         try
         {
             var history = MetricHistoryModels.Parse(
-                await _services.Control.MetricsAsync(_metricNode, _metricRange));
-            // The reply is compared with the fields as they are when it arrives. If the selection
-            // changed meanwhile, the reply is rejected instead of being drawn under the new
-            // heading.
-            if (history.Node != _metricNode || history.Range != _metricRange)
+                await _services.Control.MetricsAsync(node, range));
+            // The reply is compared with the request. If the selection changed meanwhile, the
+            // reply is not drawn under the new heading; the new selection is fetched below.
+            if (history.Node != node || history.Range != range)
             {
                 throw new InvalidDataException("要求と異なる性能履歴が返されました。");
             }
-            RenderMetricHistory(history);
-            MetricRefreshTextBlock.Text =
-                $"最終更新: {DateTime.Now:yyyy/MM/dd HH:mm:ss}（1分ごとに自動更新）";
+            if (node == _metricNode && range == _metricRange)
+            {
+                RenderMetricHistory(history);
+                MetricRefreshTextBlock.Text =
+                    $"最終更新: {DateTime.Now:yyyy/MM/dd HH:mm:ss}（1分ごとに自動更新）";
+            }
         }
         catch (Exception error)
         {
@@ -1067,6 +1072,10 @@ public partial class MainWindow : Window
         finally
         {
             _metricsRefreshInProgress = false;
+        }
+        if (node != _metricNode || range != _metricRange)
+        {
+            await RefreshMetricsAsync(showErrors);
         }
     }
 

@@ -148,7 +148,7 @@ public static class MetricHistoryModels
 
         // Bounds are inclusive, e.g. 0 to 100 for percentages and -40 to 200 for the temperature
         // in degrees Celsius. NaN and infinity are rejected.
-        if (!element.TryGetDouble(out double value) || !double.IsFinite(value) || value < lower || value > upper)
+        if (element.ValueKind != JsonValueKind.Number || !element.TryGetDouble(out double value) || !double.IsFinite(value) || value < lower || value > upper)
         {
             throw new InvalidDataException(name + "の値が範囲外です。");
         }
@@ -186,7 +186,8 @@ public static class MetricHistoryModels
 
     private static long RequiredInteger(JsonElement parent, string name)
     {
-        if (!parent.TryGetProperty(name, out JsonElement element) || !element.TryGetInt64(out long value))
+        if (!parent.TryGetProperty(name, out JsonElement element) ||
+            element.ValueKind != JsonValueKind.Number || !element.TryGetInt64(out long value))
         {
             throw new InvalidDataException(name + "が不正です。");
         }
