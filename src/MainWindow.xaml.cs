@@ -125,7 +125,7 @@ public partial class MainWindow : Window
     {
         // This builds ten 4-digit boxes with a "-" text block between each pair. Only the
         // TextBoxes go into _enrollmentCodeParts, so a list index equals the Tag.
-        for (var part = 0; part < 10; part++)
+        for (var part = 0; part < EnrollmentCodeFormat.GroupCount; part++)
         {
             if (part > 0)
             {
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
             var input = new TextBox
             {
                 Width = 58,
-                MaxLength = 4,
+                MaxLength = EnrollmentCodeFormat.GroupSize,
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 Padding = new Thickness(5, 8, 5, 8),
                 Margin = new Thickness(0),
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         // Focus moves forward only when a part has just reached its 4-character limit, and never
         // from the last part or during a programmatic update.
         if (_updatingEnrollmentCode || sender is not TextBox { Tag: int part } input ||
-            input.Text.Length != 4 || part >= _enrollmentCodeParts.Count - 1)
+            input.Text.Length != EnrollmentCodeFormat.GroupSize || part >= _enrollmentCodeParts.Count - 1)
         {
             return;
         }
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         }
 
         // Up to four digits paste normally into the focused part, and MaxLength still applies.
-        if (pastedText.Length <= 4 &&
+        if (pastedText.Length <= EnrollmentCodeFormat.GroupSize &&
             pastedText.All(static character => character is >= '0' and <= '9'))
         {
             return;
@@ -245,7 +245,8 @@ public partial class MainWindow : Window
             // Substring throws if normalized is shorter than 40 characters.
             for (var index = 0; index < _enrollmentCodeParts.Count; index++)
             {
-                _enrollmentCodeParts[index].Text = normalized.Substring(index * 4, 4);
+                _enrollmentCodeParts[index].Text = normalized.Substring(
+                    index * EnrollmentCodeFormat.GroupSize, EnrollmentCodeFormat.GroupSize);
             }
         }
         finally
@@ -255,7 +256,7 @@ public partial class MainWindow : Window
             _updatingEnrollmentCode = false;
         }
         _enrollmentCodeParts[^1].Focus();
-        _enrollmentCodeParts[^1].CaretIndex = 4;
+        _enrollmentCodeParts[^1].CaretIndex = EnrollmentCodeFormat.GroupSize;
         // The paste is cancelled even after a successful fill, so the raw clipboard text is not
         // also inserted into the focused part.
         e.CancelCommand();
