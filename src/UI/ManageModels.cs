@@ -3,7 +3,7 @@ namespace NorvoLio.Desktop.UI;
 /// <summary>
 /// SpecialAction defaults to null, so callers may pass only a label and an action.
 /// </summary>
-public sealed record ServiceActionView(string Label, NorvoLio.Desktop.Network.ControlApiClient.ServiceAction Action, string? SpecialAction = null);
+public sealed record ServiceActionView(string Label, NorvoLio.Desktop.Network.ControlApiClient.ServiceAction? Action, string? SpecialAction = null);
 
 public sealed record ServiceStatusView(
     string Node,

@@ -32,7 +32,7 @@ public sealed record MetricStatisticsView(
 public sealed record MetricBucketView(
     DateTimeOffset Timestamp,
     string State,
-    MetricStatisticsView CpuUsage,
-    MetricStatisticsView CpuTemperature,
-    MetricStatisticsView MemoryUsage,
-    MetricStatisticsView DiskUsage);
+    MetricStatisticsView? CpuUsage,
+    MetricStatisticsView? CpuTemperature,
+    MetricStatisticsView? MemoryUsage,
+    MetricStatisticsView? DiskUsage);

@@ -80,7 +80,7 @@ public sealed class ModelTests
         Assert.Null(history.CpuTemperature);
         Assert.Equal(2, history.Samples.Count);
         Assert.Equal(DateTimeOffset.Parse("2026-12-01T01:00:00.5Z"), history.Samples[1].Timestamp);
-        Assert.Equal(10, history.Samples[0].CpuUsage.Average);
+        Assert.Equal(10, history.Samples[0].CpuUsage!.Average);
         Assert.Equal(new MetricStatisticsView(null, null, null, null, 0), history.Samples[1].MemoryUsage);
     }
 
